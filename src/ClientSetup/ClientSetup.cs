@@ -50,13 +50,14 @@ namespace LansaLin.ClientSetup {
             var logo = new PictureBox { Name = "lansalinLogo", Bounds = new Rectangle(24,20,48,48), SizeMode = PictureBoxSizeMode.Zoom, AccessibleName = "LansaLin 로고" };
             // The logo icon is read from the embedded resource named LansaLinLogo at 48x48; a
             // missing resource makes the source stream null and the window cannot be built.
+            Bitmap logoImage;
             using(var source = typeof(SetupOptions).Assembly.GetManifestResourceStream("LansaLinLogo"))
             using(var logoIcon = new Icon(source,48,48)) {
-                logo.Image = logoIcon.ToBitmap(); window.Icon = (Icon)logoIcon.Clone();
+                logo.Image = logoImage = logoIcon.ToBitmap(); window.Icon = (Icon)logoIcon.Clone();
             }
             // The bitmap and the cloned icon outlive the using block, so they are released only
             // when the window itself is disposed.
-            window.Disposed += delegate { logo.Image.Dispose(); window.Icon.Dispose(); };
+            window.Disposed += delegate { logoImage.Dispose(); window.Icon.Dispose(); };
             var title = new Label { Text = "LansaLin " + ReleaseVersion + " · 클라이언트 설치", Bounds = new Rectangle(88,28,368,30), Font = new System.Drawing.Font(window.Font, FontStyle.Bold) };
             var description = new Label { Name = "setupDescription", Text = "실시간 화면 강의 1인자 LansaLin LTXA 설치를 진행합니다.", Bounds = new Rectangle(24,88,432,50), ForeColor = SystemColors.ControlText };
             var install = new Button { Text = "설치", DialogResult = DialogResult.OK, Bounds = new Rectangle(278,168,84,30) };

@@ -34,7 +34,7 @@ namespace LansaLin.Updating {
         internal static string CacheDirectory { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),"LansaLin2027","Updates"); } }
         internal static string InstalledExe { get { return Path.Combine(InstallDirectory,"LansaLin2027.exe"); } }
         internal static bool SamePath(string left,string right) {
-            string first=Path.GetFullPath(left).TrimEnd('\\'), second=Path.GetFullPath(right).TrimEnd('\\');
+            string first=Path.GetFullPath(left).TrimEnd(Path.DirectorySeparatorChar), second=Path.GetFullPath(right).TrimEnd(Path.DirectorySeparatorChar);
             return string.Equals(first,second,StringComparison.OrdinalIgnoreCase);
         }
         /// <summary>
@@ -43,17 +43,17 @@ namespace LansaLin.Updating {
         /// </summary>
         internal static void ValidateUpgrade(string incoming,string expected,string current) { Version next=ClientUpdateRelease.ParseVersion(incoming); if (next!=ClientUpdateRelease.ParseVersion(expected) || next<=ClientUpdateRelease.ParseVersion(current)) throw new InvalidDataException("현재 버전보다 새로운 올바른 설치본이 아닙니다."); }
         /// <summary>
-        /// The name is scoped to the Local namespace and hashes the user SID together with the
-        /// upper-cased, trimmed install path, so different users or install locations never share a
-        /// shutdown signal.
+        /// The name is scoped to the Local namespace and hashes the user SID (the user name where
+        /// the runtime has no SID) together with the upper-cased, trimmed install path, so different
+        /// users or install locations never share a shutdown signal.
         /// </summary>
-        internal static string SignalName(string directory) { string basis=WindowsIdentity.GetCurrent().User.Value+"|"+Path.GetFullPath(directory).TrimEnd('\\').ToUpperInvariant(); using(var sha=SHA256.Create()) return @"Local\LansaLin2027Update-"+BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(basis))).Replace("-",""); }
+        internal static string SignalName(string directory) { string user; try { user=WindowsIdentity.GetCurrent().User.Value; } catch (NotImplementedException) { user=Environment.UserName; } string basis=user+"|"+Path.GetFullPath(directory).TrimEnd('\\').ToUpperInvariant(); using(var sha=SHA256.Create()) return @"Local\LansaLin2027Update-"+BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(basis))).Replace("-",""); }
         internal static void VerifyPackage(string path,ClientUpdateRelease release) { using(var input=File.Open(path,FileMode.Open,FileAccess.Read,FileShare.Read)) using(var sha=SHA256.Create()) if (input.Length!=release.Size || !string.Equals(BitConverter.ToString(sha.ComputeHash(input)).Replace("-",""),release.Sha256,StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("다운로드한 업데이트 파일을 검증하지 못했습니다."); }
         internal static void DeleteDownload(string directory) {
             // Only a direct child of the cache directory whose name is a 32-digit GUID without
             // dashes is touched. Anything else, or any path that passes through a reparse point,
             // is silently left in place.
-            var root=Path.GetFullPath(CacheDirectory).TrimEnd('\\')+@"\"; var child=Path.GetFullPath(directory).TrimEnd('\\'); Guid download;
+            var root=Path.GetFullPath(CacheDirectory).TrimEnd(Path.DirectorySeparatorChar)+Path.DirectorySeparatorChar; var child=Path.GetFullPath(directory).TrimEnd(Path.DirectorySeparatorChar); Guid download;
             if (!child.StartsWith(root,StringComparison.OrdinalIgnoreCase) || !Guid.TryParseExact(Path.GetFileName(child),"N",out download) || !SamePath(Path.GetDirectoryName(child),CacheDirectory)) return;
             for (var current=child; current!=null; current=Path.GetDirectoryName(current)) if (Directory.Exists(current) && (File.GetAttributes(current) & FileAttributes.ReparsePoint)!=0) return;
             // Only the known update executable is removed, and the folder is deleted only if it is
