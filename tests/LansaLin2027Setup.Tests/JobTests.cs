@@ -79,7 +79,6 @@ namespace LansaLin.Tests {
             // The installed uninstaller hands the removal to a copy of itself and returns at once.
             Assert.Equal(0, Run(Path.Combine(Install, "LansaLin2027-Uninstall.exe"), "/quiet"));
             for (var timer = Stopwatch.StartNew(); Directory.Exists(Key(Uninstall)) && timer.Elapsed.TotalSeconds < 60;) Thread.Sleep(200);
-            Thread.Sleep(500);
             foreach (var file in Listed) Assert.False(File.Exists(Path.Combine(Install, file)), file);
             Assert.False(Directory.Exists(Key(Protocol)));
             Assert.False(Directory.Exists(Key(Uninstall)));
