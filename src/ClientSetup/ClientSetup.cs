@@ -176,6 +176,7 @@ namespace LansaLin.ClientSetup {
             var owned = new List<Process>(); try { foreach (var process in processes) {
                 try { if (!process.HasExited && images.Any(image=>ClientUpdateProtocol.SamePath(process.MainModule.FileName,Path.Combine(installDirectory,image)))) owned.Add(process); else process.Dispose(); }
                 catch (InvalidOperationException) { process.Dispose(); }
+                catch (System.ComponentModel.Win32Exception) { process.Dispose(); }
             } return owned.ToArray(); } catch { foreach(var process in processes) process.Dispose(); throw; }
         }
         internal void StopClients() {

@@ -252,7 +252,8 @@ namespace LansaLin.ClientSetup {
                 throw new IOException("LansaLin을 종료한 뒤 설치를 다시 실행해 주세요.");
               }
             } catch (System.ComponentModel.Win32Exception) {
-              throw new IOException("실행 중인 LansaLin을 종료한 뒤 다시 설치해 주세요.");
+              // A process that may not be inspected, such as another user's, is skipped. One
+              // started from this destination still fails PrepareFiles, as its files are locked.
             }
           }
         }
