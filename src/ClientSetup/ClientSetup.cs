@@ -87,7 +87,7 @@ namespace LansaLin.ClientSetup {
         /// while work is still running; a close attempt is turned into a cancel request when
         /// cancelling is still allowed.
         /// </summary>
-        void Closing(object sender, FormClosingEventArgs args) {
+        void WindowClosing(object sender, FormClosingEventArgs args) {
             if (finished) return;
             args.Cancel = true;
             if (canCancel) cancel.PerformClick();
@@ -108,7 +108,7 @@ namespace LansaLin.ClientSetup {
             cancel = new Button { Text = "취소", Bounds = new Rectangle(372,190,84,30) };
             cancel.Click += Cancel;
             Controls.AddRange(new Control[]{title,status,bar,note,cancel});
-            FormClosing += Closing;
+            FormClosing += WindowClosing;
         }
 
         /// <summary>
