@@ -121,14 +121,13 @@ namespace LansaLin.ClientSetup {
             if (quiet) { work(delegate { }); return; }
             Application.EnableVisualStyles();
             using(var window = new SetupProgress(updating)) {
-                EventHandler begin = delegate {
+                window.Shown += delegate {
                     ThreadPool.QueueUserWorkItem(delegate{
                         try { work(window.Report); }
                         catch (Exception error) { window.failure = error; }
                         finally { window.BeginInvoke((Action)(delegate { window.finished = true; window.Close(); })); }
                     });
                 };
-                window.Shown += begin;
                 Application.Run(window); if (window.failure != null) throw window.failure;
             }
         }
