@@ -33,7 +33,7 @@ namespace LansaLin.ClientSetup {
             // The manifest is read from the extracted payload, so the archive must contain it;
             // paths under ffmpeg\ are dropped so it lists only what this setup actually wrote. It
             // is rewritten as UTF-8 without a byte order mark.
-            var manifest = Path.Combine(payload, "LansaLin2027-installed-files.txt");
+            var manifest = Path.Combine(payload, ClientInstall.Manifest);
             File.WriteAllLines(manifest, File.ReadAllLines(manifest, Encoding.UTF8).Where(path => !path.StartsWith("ffmpeg\\", StringComparison.OrdinalIgnoreCase)), new UTF8Encoding(false));
         }
     }
