@@ -18,7 +18,7 @@ namespace LansaLin.Updating {
             // byte and 200 MiB. Notes are optional and cut to 2000 characters.
             var serializer=new JavaScriptSerializer{MaxJsonLength=32768,RecursionLimit=8}; var data=serializer.Deserialize<Dictionary<string,object>>(json); if (data==null) throw new InvalidDataException("업데이트 정보가 없습니다.");
             var result=new ClientUpdateRelease(); result.VersionText=Text(data,"version"); result.Version=ParseVersion(result.VersionText); result.Sha256=Text(data,"sha256"); if (!Regex.IsMatch(result.Sha256,@"^[0-9a-fA-F]{64}$")) throw new InvalidDataException("업데이트 검증 정보가 올바르지 않습니다.");
-            result.DownloadUri=ParsePublicUrl(Text(data,"url")); object valueText; if (!data.TryGetValue("size",out valueText) || !long.TryParse(Convert.ToString(valueText,CultureInfo.InvariantCulture),out result.Size) || result.Size<=0 || result.Size>200L*1024*1024) throw new InvalidDataException("업데이트 파일 크기가 올바르지 않습니다."); object notes; result.Notes=data.TryGetValue("notes",out notes) && notes is string ? (string)notes : "";
+            result.DownloadUri=ParsePublicUrl(Text(data,"url")); object size; if (!data.TryGetValue("size",out size) || !long.TryParse(Convert.ToString(size,CultureInfo.InvariantCulture),out result.Size) || result.Size<=0 || result.Size>200L*1024*1024) throw new InvalidDataException("업데이트 파일 크기가 올바르지 않습니다."); object notes; result.Notes=data.TryGetValue("notes",out notes) && notes is string ? (string)notes : "";
             if (result.Notes.Length>2000) result.Notes=result.Notes.Substring(0,2000); return result;
         }
         /// <summary>
