@@ -58,7 +58,7 @@ namespace LansaLin.ClientSetup {
             // The bitmap and the cloned icon outlive the using block, so they are released only
             // when the window itself is disposed.
             window.Disposed += delegate { logoImage.Dispose(); window.Icon.Dispose(); };
-            var title = new Label { Text = "LansaLin " + ReleaseVersion + " · 클라이언트 설치", Bounds = new Rectangle(88,28,368,30), Font = new System.Drawing.Font(window.Font, FontStyle.Bold) };
+            var title = new Label { Text = "LansaLin " + ReleaseVersion + " · 클라이언트 설치", Bounds = new Rectangle(88,28,368,30), Font = new Font(window.Font, FontStyle.Bold) };
             var description = new Label { Name = "setupDescription", Text = "실시간 화면 강의 1인자 LansaLin LTXA 설치를 진행합니다.", Bounds = new Rectangle(24,88,432,50), ForeColor = SystemColors.ControlText };
             var install = new Button { Text = "설치", DialogResult = DialogResult.OK, Bounds = new Rectangle(278,168,84,30) };
             var cancel = new Button { Text = "취소", DialogResult = DialogResult.Cancel, Bounds = new Rectangle(372,168,84,30) };
@@ -101,7 +101,7 @@ namespace LansaLin.ClientSetup {
             FormBorderStyle = FormBorderStyle.FixedDialog;
             StartPosition = FormStartPosition.CenterScreen;
             MaximizeBox = false; MinimizeBox = false; ControlBox = false;
-            var title = new Label { Text = updating ? "LansaLin을 새 버전으로 업데이트하고 있습니다" : "LansaLin 클라이언트를 설치하고 있습니다", AutoSize=false, Bounds = new Rectangle(24,20,432,28), Font = new System.Drawing.Font(Font, FontStyle.Bold) };
+            var title = new Label { Text = updating ? "LansaLin을 새 버전으로 업데이트하고 있습니다" : "LansaLin 클라이언트를 설치하고 있습니다", AutoSize=false, Bounds = new Rectangle(24,20,432,28), Font = new Font(Font, FontStyle.Bold) };
             status = new Label { Text = "설치 준비 중", Bounds = new Rectangle(24,60,432,36) };
             bar = new ProgressBar { Bounds = new Rectangle(24,102,432,20), Style = ProgressBarStyle.Marquee, MarqueeAnimationSpeed = 25 };
             var note = new Label { Text = updating ? "준비가 끝나면 실행 중인 LansaLin 창을 종료합니다.\r\n업데이트 후 웹사이트에서 다시 입장해 주세요." : "설치가 끝날 때까지 기다려 주세요.\r\n설치 후 웹사이트에서 강의에 입장할 수 있습니다.", Bounds = new Rectangle(24,138,432,40), ForeColor = SystemColors.GrayText };
@@ -149,7 +149,7 @@ namespace LansaLin.ClientSetup {
         }
     }
     internal sealed class UpdateInstallation : IDisposable {
-        private readonly System.Threading.EventWaitHandle shutdown;
+        private readonly EventWaitHandle shutdown;
         private readonly string installDirectory;
         internal UpdateInstallation() : this(ClientUpdateProtocol.InstallDirectory) { }
         internal UpdateInstallation(string directory) {
@@ -157,7 +157,7 @@ namespace LansaLin.ClientSetup {
             // The named manual-reset event is derived from the user and the install directory, so
             // running clients of the same install can watch it; a second instance opens the same
             // event rather than creating a new one.
-            shutdown = new System.Threading.EventWaitHandle(false, System.Threading.EventResetMode.ManualReset, ClientUpdateProtocol.SignalName(installDirectory));
+            shutdown = new EventWaitHandle(false, EventResetMode.ManualReset, ClientUpdateProtocol.SignalName(installDirectory));
         }
         internal static void ValidateVersion(string payload, string expected) {
             var current = ClientUpdateProtocol.InstalledExe; if (!File.Exists(current)) throw new IOException("설치된 클라이언트가 없습니다.");
